@@ -181,6 +181,7 @@ namespace dalrabex.TxPuzzle
 			this.Controls.Add(this.txPuzzleControl1);
 			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedSingle;
 			this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
+			this.KeyPreview = true;
 			this.Menu = this.mainMenu1;
 			this.Name = "MainForm";
 			this.Text = "A 2-Phase Commit Puzzle";
@@ -282,7 +283,7 @@ namespace dalrabex.TxPuzzle
 			// With 2:05 remaining this shows "02:05"; ten seconds past the limit it shows "-00:10"
 			// in red. Only minutes and seconds are shown.
 			TimeSpan span = (_timeOut) - (System.DateTime.Now - _startTime);
-			this.timeOutText.Text = string.Format("{0}{1:00}:{2:00}",(span.Seconds >= 0) ? "" : "-",System.Math.Abs(span.Minutes),System.Math.Abs(span.Seconds % 60));
+			this.timeOutText.Text = string.Format("{0}{1:00}:{2:00}",(span.Ticks >= 0) ? "" : "-",System.Math.Abs(span.Minutes),System.Math.Abs(span.Seconds % 60));
 			if (System.DateTime.Now - _startTime > _timeOut)
 				this.timeOutText.ForeColor = Color.Red;
 			else

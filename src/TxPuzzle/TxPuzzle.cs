@@ -287,6 +287,34 @@ namespace dalrabex.TxPuzzle
 
 		public event EventHandler GridChanged;
 
+		/// <summary>
+		/// Cuts the picture into one tile a cell, each at its original place; the bottom-right
+		/// cell stays empty as the hole, so a new board is solved.
+		/// </summary>
+		public Grid(Image img, int horizontalTiles, int verticalTiles)
+		{
+			this._horizontalTiles = horizontalTiles;
+			this._verticalTiles = verticalTiles;
+			this._grid = new Tile[horizontalTiles, verticalTiles];
+			int width = img.Width / horizontalTiles;
+			int height = img.Height / verticalTiles;
+
+			for (int x=0;x<horizontalTiles;x++)
+			{
+				for (int y=0;y<verticalTiles;y++)
+				{
+					Bitmap part = new Bitmap(width, height);
+					using (Graphics g = Graphics.FromImage(part))
+					{
+						g.DrawImage(img, new Rectangle(0, 0, width, height), x*width, y*height, width, height, GraphicsUnit.Pixel);
+					}
+					this._grid[x,y] = new Tile(part, new Place(x,y));
+				}
+			}
+			this._emptyPlace = new Place(horizontalTiles-1, verticalTiles-1);
+			this._grid[this._emptyPlace.X, this._emptyPlace.Y] = null;
+		}
+
 		public void Shuffle(int iterations)
 		{
 			Random r = new Random();
@@ -315,6 +343,22 @@ namespace dalrabex.TxPuzzle
 		public bool MoveTile(Place pt)
 		{
 			return InternalMoveTile(pt,true);
+		}
+
+		/// <summary>
+		/// Undoes one logged move: the tile steps back by the vector into the hole, and the cell
+		/// it leaves becomes the hole. The step is not logged again.
+		/// </summary>
+		internal void MoveTileByVector(TileVector tv)
+		{
+			Place from = tv.Tile.Place;
+			Place to = new Place(from.X - tv.DeltaX, from.Y - tv.DeltaY);
+			this._grid[to.X, to.Y] = tv.Tile;
+			tv.Tile.Place = to;
+			this._grid[from.X, from.Y] = null;
+			this._emptyPlace = from;
+			if (GridChanged != null)
+				this.GridChanged(this, new EventArgs());
 		}
 
 		/// <summary>

@@ -23,7 +23,7 @@ namespace dalrabex.TxPuzzle
 
 		protected override void AbortWorkItem(object workItem)
 		{
-			// Replays the logged step. Worker walks its log newest first, so the moves are undone
+			// Undoes the logged step. Worker walks its log newest first, so the moves are undone
 			// in reverse order.
 			_grid.MoveTileByVector(workItem as TileVector);
 		}
