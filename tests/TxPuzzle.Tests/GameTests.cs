@@ -116,7 +116,7 @@ namespace dalrabex.TxPuzzle.Tests
 		}
 
 		[Fact]
-		public void MainFormStartsGameAndCountsDown()
+		public void MainFormStartsGameCountsDownAndExits()
 		{
 			using (MainForm form = new MainForm())
 			{
@@ -140,6 +140,9 @@ namespace dalrabex.TxPuzzle.Tests
 				tick.Invoke(form, new object[] { null, EventArgs.Empty });
 				Assert.Equal("-01:00", timeLeft.Text);
 				Assert.Equal(System.Drawing.Color.Red, timeLeft.ForeColor);
+
+				form.Menu.MenuItems[0].MenuItems[2].PerformClick();	// File > Exit
+				Assert.True(form.IsDisposed);
 			}
 		}
 	}
