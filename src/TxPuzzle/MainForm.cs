@@ -275,6 +275,7 @@ namespace dalrabex.TxPuzzle
 
 		private void menuStart_Click(object sender, System.EventArgs e)
 		{
+			Stop();
 			Start();
 		}
 
@@ -302,8 +303,8 @@ namespace dalrabex.TxPuzzle
 
 		private void menuAbout_Click(object sender, System.EventArgs e)
 		{
-			AboutForm af = new AboutForm();
-			af.ShowDialog(this);
+			using (AboutForm af = new AboutForm())
+				af.ShowDialog(this);
 		}
 
 		private void menuExit_Click(object sender, System.EventArgs e)

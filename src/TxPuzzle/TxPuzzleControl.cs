@@ -29,10 +29,12 @@ namespace dalrabex.TxPuzzle
 
 			Bitmap bmp;
 			// The resource name must match the embedded picture. If it does not, the stream is
-			// null and the Bitmap constructor throws.
+			// null and the Bitmap constructor throws. A Bitmap needs its stream for as long as it is
+			// drawn, so the picture is copied before the stream closes.
 			using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("dalrabex.TxPuzzle.puzzlepic.jpg"))
+			using (Bitmap loaded = new Bitmap(stream))
 			{
-				bmp = new Bitmap(stream);
+				bmp = new Bitmap(loaded);
 			}
 
 			_grid = new Grid(bmp, _htiles, _vtiles);
@@ -117,7 +119,8 @@ namespace dalrabex.TxPuzzle
 		{
 			// Redraws the whole board straight to the window after every move instead of waiting
 			// for the next paint.
-			_grid.Paint(Graphics.FromHwnd(this.Handle), new Rectangle(0,0,this.Size.Width, this.Size.Height));
+			using (Graphics g = Graphics.FromHwnd(this.Handle))
+				_grid.Paint(g, new Rectangle(0,0,this.Size.Width, this.Size.Height));
 		}
 
 	}
