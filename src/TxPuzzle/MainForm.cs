@@ -186,7 +186,7 @@ namespace dalrabex.TxPuzzle
 			this.Name = "MainForm";
 			this.Text = "A 2-Phase Commit Puzzle";
 			this.KeyDown += new System.Windows.Forms.KeyEventHandler(this.MainForm_KeyDown);
-			this.Load += new System.EventHandler(this.Form1_Load);
+			this.Load += new System.EventHandler(this.MainForm_Load);
 			this.ResumeLayout(false);
 
 		}
@@ -215,7 +215,7 @@ namespace dalrabex.TxPuzzle
 		/// <summary>
 		/// The board and buttons stay disabled until the first Start.
 		/// </summary>
-		private void Form1_Load(object sender, System.EventArgs e)
+		private void MainForm_Load(object sender, System.EventArgs e)
 		{
 			this.restartButton.Enabled = false;
 			this.finishButton.Enabled = false;
