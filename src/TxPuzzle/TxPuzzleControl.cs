@@ -27,17 +27,15 @@ namespace dalrabex.TxPuzzle
 		{
 			InitializeComponent();
 
-			Bitmap bmp;
 			// The resource name must match the embedded picture. If it does not, the stream is
 			// null and the Bitmap constructor throws. A Bitmap needs its stream for as long as it is
-			// drawn, so the picture is copied before the stream closes.
+			// drawn, so the grid cuts its tiles before the stream closes.
 			using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("dalrabex.TxPuzzle.puzzlepic.jpg"))
-			using (Bitmap loaded = new Bitmap(stream))
+			using (Bitmap bmp = new Bitmap(stream))
 			{
-				bmp = new Bitmap(loaded);
+				_grid = new Grid(bmp, _htiles, _vtiles);
 			}
 
-			_grid = new Grid(bmp, _htiles, _vtiles);
 			_grid.GridChanged += new EventHandler(OnGridChanged);
 			// A 400 x 300 control over 4 x 3 tiles gives 100-pixel square cells.
 			this.Width = 400;
